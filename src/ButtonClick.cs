@@ -119,9 +119,9 @@ public class ButtonClick : MonoBehaviour
 
     private void ReadPrefs()
     {
-        // The stored value plus prefMin is used as an index; for example a stored 2 with prefMin 0
-        // shows displayMessages[2], so the array needs an entry for every reachable value.
-        string displayMessage = displayMessages[PlayerPrefs.GetInt(prefToRead) + prefMin];
+        // The stored value less prefMin is used as an index; for example a stored 2 with prefMin 1
+        // shows displayMessages[1], so the array needs an entry for every reachable value.
+        string displayMessage = displayMessages[PlayerPrefs.GetInt(prefToRead) - prefMin];
         displayText.SetText(displayMessage);
     }
 }

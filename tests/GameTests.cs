@@ -77,6 +77,12 @@ public class GameTests
     {
         Do("click Settings");
         Assert.Contains("Difficulty: Medium", host.Screen());
+        // A reader of a setting that ranges from one upward shows its first message at one.
+        ButtonClick reader = Object.FindObjectsOfType<ButtonClick>().First(c => c.prefToRead == "game_difficulty");
+        reader.prefMin = 1;
+        host.Frames(1);
+        Assert.Contains("Difficulty: Easy", host.Screen());
+        reader.prefMin = 0;
         Do("click Harder", "click Harder");
         Assert.Contains("Difficulty: Hard", host.Screen());
         Do("click Easier", "click Easier", "click Easier");
