@@ -32,7 +32,7 @@ public class MenuCommands : MonoBehaviour
     public void Pause()
     {
         // Caches the GameManager on first use, since it persists across scene loads.
-        if (!(bool)gameManager)
+        if (!gameManager)
         {
             gameManager = FindObjectOfType<GameManager>();
         }
