@@ -172,8 +172,7 @@ public class TilesManager : MonoBehaviour
         // Set Mines from list
         foreach(Vector2 mine in minePositions)
         {
-            Tile componentT = GetTile(mine.x, mine.y);
-            componentT.isMine = true;
+            GetTile(mine.x, mine.y).isMine = true;
         }
 
         minesGenerated = true;
@@ -181,10 +180,10 @@ public class TilesManager : MonoBehaviour
 
     private Vector2 MinePlacementRandomizer()
     {
-        int width = Random.Range(0, this.width);
-        int height = Random.Range(0, this.height);
+        int x = Random.Range(0, width);
+        int y = Random.Range(0, height);
 
-        return new Vector2(width, height);
+        return new Vector2(x, y);
     }
 
     public List<Tile> CheckAdjacency(int x, int y)
